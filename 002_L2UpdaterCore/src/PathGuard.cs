@@ -1,14 +1,5 @@
 namespace L2Updater.Core;
 
-/// <summary>A manifest path failed validation. The updater aborts.</summary>
-public sealed class UnsafePathException : Exception
-{
-    public UnsafePathException(string message)
-        : base(message)
-    {
-    }
-}
-
 /// <summary>
 /// Guards the only write path the updater has: manifest path → game
 /// folder. The manifest is treated as hostile: any path that is not

@@ -1165,20 +1165,20 @@ internal sealed class MainForm : Form, IBackgroundHost
         try
         {
             SetStatus(() => $"{ClientTitle(client)}: {T("status_guard")}");
-            int exitCode = await L2Updater.Core.GuardRunner.RunAsync(guardInfo, L2Updater.Core.GuardRunner.DefaultTimeout, _lifetime.Token);
+            int? exitCode = await L2Updater.Core.GuardRunner.RunAsync(guardInfo, L2Updater.Core.GuardRunner.DefaultTimeout, _lifetime.Token);
             // Any decision other than the four listed lets the launch go ahead.
             switch (L2Updater.Core.GuardRunner.Decide(exitCode))
             {
-                case L2Updater.Core.GuardDecision.KnownSandbox:
+                case L2Updater.Core.GuardDecision.BlockVirtualMachine:
                     SetStatus(() => T("guard_vm"), error: true);
                     return false;
-                case L2Updater.Core.GuardDecision.Untrusted:
+                case L2Updater.Core.GuardDecision.BlockUntrustedServer:
                     SetStatus(() => T("guard_untrusted"), error: true);
                     return false;
-                case L2Updater.Core.GuardDecision.Rejected:
+                case L2Updater.Core.GuardDecision.BlockRejected:
                     SetStatus(() => T("guard_rejected"), error: true);
                     return false;
-                case L2Updater.Core.GuardDecision.Outdated:
+                case L2Updater.Core.GuardDecision.BlockOutdatedLauncher:
                     SetStatus(() => T("guard_outdated"), error: true);
                     return false;
                 default:

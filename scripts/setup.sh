@@ -1,0 +1,18 @@
+#!/usr/bin/env bash
+# Installs from Debian what the build, the tests and the programs need, when it is missing. Idempotent.
+set -euo pipefail
+packages=(mono-complete xvfb xauth libgdiplus nginx-light openssl ca-certificates)
+missing=()
+for p in "${packages[@]}"; do
+  dpkg-query -W -f='${Status}' "$p" 2>/dev/null | grep -q "install ok installed" || missing+=("$p")
+done
+if [ ${#missing[@]} -gt 0 ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
+fi
+# An X display for the windows and the window tests.
+if ! pgrep -x Xvfb >/dev/null; then
+  rm -f /tmp/.X99-lock /tmp/.X11-unix/X99
+  (Xvfb :99 -screen 0 1280x800x24 >/dev/null 2>&1 &)
+  sleep 1
+fi
