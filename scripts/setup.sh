@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs from Debian what the build, the tests and the programs need, when it is missing. Idempotent.
 set -euo pipefail
-packages=(mono-complete xvfb xauth libgdiplus nginx-light openssl ca-certificates)
+packages=(mono-complete xvfb xauth libgdiplus nginx-light openssl ca-certificates chromium)
 missing=()
 for p in "${packages[@]}"; do
   dpkg-query -W -f='${Status}' "$p" 2>/dev/null | grep -q "install ok installed" || missing+=("$p")

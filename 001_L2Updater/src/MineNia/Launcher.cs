@@ -228,8 +228,10 @@ sealed class Launcher : Form
         // Its return value is unused, so only an exception it raises matters here.
         Local.Under(full, ".nova");
         string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-        bool protectedLocation = full.Equals(windows, StringComparison.OrdinalIgnoreCase)
-            || full.StartsWith(windows + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+        // Off Windows there is no Windows folder (an empty path), which every absolute path would
+        // start with.
+        bool protectedLocation = windows.Length > 0 && (full.Equals(windows, StringComparison.OrdinalIgnoreCase)
+            || full.StartsWith(windows + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             || new[] {
                 Environment.SpecialFolder.UserProfile, Environment.SpecialFolder.DesktopDirectory,
                 Environment.SpecialFolder.MyDocuments, Environment.SpecialFolder.ProgramFiles,
@@ -248,9 +250,8 @@ sealed class Launcher : Form
         using var dialog = new FolderBrowserDialog
         {
             Description = "Choose an existing L2 Nova game or an empty folder for installation.",
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = true,
-            InitialDirectory = root,
+            SelectedPath = root,
         };
         if (dialog.ShowDialog(this) != DialogResult.OK) return false;
         string selected = Path.GetFullPath(dialog.SelectedPath);

@@ -96,6 +96,32 @@ internal sealed class GuardMonitor : IDisposable
         finally { process?.Dispose(); }
     }
 
+    /// <summary>
+    /// True while the guard process runs. Each call also takes Stage from the guard's status file,
+    /// <c>&lt;state dir&gt;/&lt;run&gt;.json</c>, which the guard replaces whole (write a temporary file, then
+    /// move it over) whenever its stage changes: <c>{ "stage": "launching" }</c>. The stages are
+    /// "checking" (before the file exists), "launching" (the game is starting), "running" (the game
+    /// is up), then "idle" when the game has exited normally or "failed" when protection stopped
+    /// it. A missing, locked or half-written file leaves Stage as it was.
+    /// </summary>
+    public bool Poll()
+    {
+        // Exit is read first, so a stage the guard wrote just before exiting is still picked up.
+        bool running;
+        try { process.Refresh(); running = !process.HasExited; }
+        catch (InvalidOperationException) { running = false; }
+        try
+        {
+            using var stream = new FileStream(statusFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            var status = JsonSerializer.Deserialize<GuardStatus>(stream, Deployment.Json);
+            if (!string.IsNullOrWhiteSpace(status?.Stage)) Stage = status!.Stage!;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
+        return running;
+    }
+
+    private sealed record GuardStatus(string? Stage);
+
     public void Dispose() => process.Dispose();
     private bool Same(Process candidate) => candidate.Id == Identity.GuardPid;
 }

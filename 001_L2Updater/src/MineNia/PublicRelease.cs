@@ -223,6 +223,37 @@ static class PublicRelease
     }
 
     /// <summary>
+    /// Hands over a launcher staged by StageLauncherUpdate: only while the feed still offers it and
+    /// its bytes verify, no other copy of this launcher runs, and the pinned helper is present and
+    /// verified. The staged file becomes the handoff file and the helper is started with the
+    /// handoff file, this launcher's path and its process id; true means the caller must close.
+    /// Anything missing, stale or unreachable gives false and the launcher opens as usual.
+    /// </summary>
+    internal static async Task<bool> TryActivateStagedLauncher(HttpClient http, string install, string root, CancellationToken token = default)
+    {
+        var cache = LauncherCache(install);
+        if (!File.Exists(Nova.Local.Under(cache, StagedLauncher))) return false;
+        try
+        {
+            using var _lease = LockCache(cache);
+            var helper = await VerifiedHelper(install, cache);
+            if (helper is null) return false;
+            var feed = await CheckLauncherUpdate(http, Assembly.GetExecutingAssembly().GetName().Version!, token);
+            if (feed is null || !await FileMatches(cache, StagedLauncher, new Nova.PatchFile("L2Updater.exe", feed.Size, feed.Sha256, feed.Url))) return false;
+            string launcher = Environment.ProcessPath!;
+            if (AnotherLauncherIsOpen(launcher, Environment.ProcessId)) return false;
+            string handoff = Nova.Local.Under(cache, HandoffLauncher);
+            File.Move(Nova.Local.Under(cache, StagedLauncher), handoff, true);
+            var start = new ProcessStartInfo(helper) { UseShellExecute = false, WorkingDirectory = install };
+            start.ArgumentList.Add(handoff); start.ArgumentList.Add(launcher); start.ArgumentList.Add(Environment.ProcessId.ToString());
+            using var process = Process.Start(start) ?? throw new IOException("Could not start the launcher update helper.");
+            return true;
+        }
+        catch (IOException exception) when (Nova.GameInstance.IsSharingViolation(exception)) { return false; }
+        catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or InvalidDataException or System.Text.Json.JsonException) { return false; }
+    }
+
+    /// <summary>
     /// Returns true when a process with the same image name, other than currentPid, runs from
     /// exactly this launcher path.
     /// </summary>

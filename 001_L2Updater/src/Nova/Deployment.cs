@@ -11,7 +11,7 @@ namespace Nova;
 
 public sealed record Deployment(string ServerName, Uri SessionUrl, Uri HeartbeatUrl,
     Uri ManifestUrl, Uri NewsUrl, string PlayExecutable, string[] ProtectedFiles,
-    string[] IgnorePaths)
+    string[] IgnorePaths, Uri WeatherUrl)
 {
     /// <summary>
     /// Web defaults give camelCase names and case-insensitive matching; Local.Save reuses these
@@ -35,12 +35,22 @@ public sealed record Deployment(string ServerName, Uri SessionUrl, Uri Heartbeat
         return Read(stream);
     }
 
+    /// <summary>
+    /// The built-in deployment, or false when it is missing or invalid; never throws for either.
+    /// </summary>
+    public static bool TryDefault(out Deployment deployment)
+    {
+        try { deployment = LoadPublic(); return true; }
+        catch (Exception e) when (e is InvalidDataException or JsonException or ArgumentException or NotSupportedException)
+        { deployment = null!; return false; }
+    }
+
     private static Deployment Read(Stream stream)
     {
         var value = JsonSerializer.Deserialize<Deployment>(stream, Json)
             ?? throw new InvalidDataException("Missing deployment settings.");
         foreach (var endpoint in new[] { value.SessionUrl, value.HeartbeatUrl,
-            value.ManifestUrl, value.NewsUrl })
+            value.ManifestUrl, value.NewsUrl, value.WeatherUrl })
         {
             // A missing endpoint deserializes as null and is rejected here, as are relative URLs
             // and ones carrying credentials.

@@ -58,7 +58,7 @@ internal static class GuardJobIdentity
         }
         // Handle value -1 is the current-process pseudo-handle, so no handle has to be opened or
         // closed; the parameterless Win32Exception reads the error that SetLastError preserved.
-        if (!IsProcessInJob(new nint(-1), job, out bool belongs)) throw new System.ComponentModel.Win32Exception();
+        if (!IsProcessInJob((nint)(-1), job, out bool belongs)) throw new System.ComponentModel.Win32Exception();
         return belongs;
     }
 }

@@ -254,4 +254,16 @@ public sealed partial class Patcher
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
+
+    /// <summary>
+    /// Deletes every update-cache entry whose name is not in keep, including leftover .partial
+    /// and .backup files; an empty keep clears the cache.
+    /// </summary>
+    static void CleanGameCache(string root, ICollection<string> keep)
+    {
+        var cache = Local.Under(root, GameCache);
+        if (!Directory.Exists(cache)) return;
+        foreach (var entry in Directory.EnumerateFiles(cache))
+            if (!keep.Contains(Path.GetFileName(entry))) File.Delete(entry);
+    }
 }

@@ -52,6 +52,46 @@ public sealed partial class Patcher(HttpClient http, Deployment d)
     }
 
     /// <summary>
+    /// Installs the offered release: downloads what the plan lacks into the install cache, moves
+    /// every planned file into place (the guard into the launcher folder), records the receipt and
+    /// clears the install cache. A release published since the offer throws
+    /// GameUpdateChangedException before any file is moved.
+    /// </summary>
+    public async Task InstallGame(string root, string launcherDirectory, GameInstallOffer offer,
+        Action<string> progress, CancellationToken cancellationToken = default)
+    {
+        FileStream lease;
+        try { lease = Local.Lease(root); }
+        catch (IOException e) when (GameInstance.IsSharingViolation(e))
+        { throw new IOException("Close the games in this folder to install the game.", e); }
+        using (lease)
+        {
+            progress("Reading patch manifest…");
+            var manifest = await ReadOfferedManifest(offer.Release, cancellationToken);
+            var plan = await PlanInstall(root, launcherDirectory, manifest, cancellationToken);
+            var missing = plan.Where(f => !f.Cached).ToArray();
+            for (var index = 0; index < missing.Length; index++)
+            {
+                progress($"Downloading {index + 1}/{missing.Length} · {missing[index].File.Path}");
+                await CacheInstallFile(missing[index], cancellationToken);
+            }
+            await RequireCurrent(offer.Release, cancellationToken);
+            cancellationToken.ThrowIfCancellationRequested();
+            // Once files start moving the install finishes, so the folder never holds part of it.
+            foreach (var file in plan)
+            {
+                progress("Installing " + file.File.Path);
+                var destination = Local.Under(file.Root, file.File.Path);
+                Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+                File.Move(Local.Under(file.Root, file.CachePath), destination, true);
+            }
+            SaveReceipt(root, offer.Release);
+            foreach (var target in new[] { root, launcherDirectory })
+                if (Directory.Exists(Local.Under(target, InstallCache))) Directory.Delete(Local.Under(target, InstallCache), true);
+        }
+    }
+
+    /// <summary>
     /// Makes up to three attempts. After a transient failure it waits 1 s following the first
     /// attempt and 2 s following the second. A third failure, a cancellation or any non-transient
     /// error propagates to the caller.
@@ -75,12 +115,11 @@ public sealed partial class Patcher(HttpClient http, Deployment d)
     }
 
     // Network drops surface inconsistently: HttpClient turns cancellation into
-    // TaskCanceledException, and a reset while copying the body is wrapped as
-    // HttpIOException rather than HttpRequestException.
+    // TaskCanceledException, and a reset while copying the body surfaces as an
+    // IOException rather than HttpRequestException. On .NET Framework an
+    // HttpRequestException carries no status code, so each one counts as transient.
     static bool IsTransientDownload(Exception e) =>
-        e is TaskCanceledException or HttpIOException
-        or HttpRequestException { StatusCode: null or >= HttpStatusCode.InternalServerError
-            or HttpStatusCode.RequestTimeout or (HttpStatusCode)429 };
+        e is TaskCanceledException or IOException or HttpRequestException;
 
     /// <summary>
     /// Lists every file an install must write. That is each managed game file under root that
@@ -185,7 +224,7 @@ public sealed partial class Patcher(HttpClient http, Deployment d)
     {
         var info = new FileInfo(path);
         if (!info.Exists || info.Length != file.Size) return false;
-        await using var input = info.OpenRead();
+        using var input = info.OpenRead();
         return file.Sha256.Equals(Local.Hex(await SHA256.HashDataAsync(input, token)),
             StringComparison.OrdinalIgnoreCase);
     }
@@ -523,11 +562,11 @@ public sealed partial class Patcher(HttpClient http, Deployment d)
         using var readLease = GameInstance.ShareFolder(root);
         var path = Local.Under(root, lobby);
         var info = new FileInfo(path);
-        if (!info.Exists || info.Length == 0) throw new GameFilesNeedRepairException(lobby);
+        if (!info.Exists || info.Length == 0) throw new GameFilesNeedRepairException([lobby]);
         var offerHash = Local.Hex(SHA256.HashData(payload));
         if (ReadReceipt(root)?.ManifestSha256 == offerHash && (info.Length != expected.Size
             || !expected.Sha256.Equals(await Local.FileHash(path), StringComparison.OrdinalIgnoreCase)))
-            throw new GameFilesNeedRepairException(lobby);
+            throw new GameFilesNeedRepairException([lobby]);
         return manifest;
     }
     /// <summary>
@@ -549,11 +588,11 @@ public sealed partial class Patcher(HttpClient http, Deployment d)
             deadline.CancelAfter(TimeSpan.FromMinutes(10));
             using var res = await http.GetAsync(file.Url, HttpCompletionOption.ResponseHeadersRead, deadline.Token);
             res.EnsureSuccessStatusCode();
-            await using var body = await res.Content.ReadAsStreamAsync(deadline.Token);
+            using var body = await res.Content.ReadAsStreamAsync(deadline.Token);
             using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             long total = 0; var buffer = new byte[81920];
             // CreateNew throws instead of writing into a file that already has this name.
-            await using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 for (int read; (read = await body.ReadAsync(buffer, deadline.Token)) > 0;)
                 {
                     total = checked(total + read);

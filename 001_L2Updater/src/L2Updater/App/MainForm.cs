@@ -145,7 +145,7 @@ internal sealed class MainForm : Form, IBackgroundHost
         }
         base.Dispose(disposing);
     }
-    private float Dpi96 => DeviceDpi / 96f;
+    private float Dpi96 => CurrentAutoScaleDimensions.Width / 96f;
     private void MakeTransparent(Control parent)
     {
         foreach (Control c in parent.Controls)
@@ -304,7 +304,7 @@ internal sealed class MainForm : Form, IBackgroundHost
         _btnPlay.Location = new Point(884, 540);
         _btnPlay.Size = new Size(210, 60);
         _btnPlay.Enabled = false;
-        Theme.ApplyFlatButton(_btnPlay, primary: true);
+        Theme.ApplyFlatButton(_btnPlay, isPrimary: true);
 
         Controls.Add(_lblTitle);
         Controls.Add(_btnLang);
@@ -736,12 +736,11 @@ internal sealed class MainForm : Form, IBackgroundHost
     {
         using FolderBrowserDialog dialog = new()
         {
-            Description = T("folder_dialog") + ": " + ClientTitle(client),
-            UseDescriptionForTitle = true
+            Description = T("folder_dialog") + ": " + ClientTitle(client)
         };
         if (_settings.GameFolders.TryGetValue(client.Id, out string? existing) && Directory.Exists(existing))
         {
-            dialog.InitialDirectory = existing;
+            dialog.SelectedPath = existing;
         }
         if (dialog.ShowDialog(this) != DialogResult.OK || string.IsNullOrWhiteSpace(dialog.SelectedPath))
         {
@@ -1289,7 +1288,7 @@ internal sealed class MainForm : Form, IBackgroundHost
                 }
                 // Returns only the bytes actually read, e.g. a 900-byte reply gives a 900-byte
                 // array rather than the whole buffer.
-                return buffer[..total];
+                return buffer.AsSpan(0, total).ToArray();
             }
             finally { await stream.DisposeAsync(); }
         }
