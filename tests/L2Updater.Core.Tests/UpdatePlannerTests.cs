@@ -44,13 +44,13 @@ public class UpdatePlannerTests : IDisposable {
         // The cache says the file is already what the list wants, though its bytes differ.
         cache.Set("a.dat", info.Length, info.LastWriteTimeUtc, Sha("wxyz"));
         FileList list = List(Entry("a.dat", "wxyz"));
-        var scans = new List<ScanProgress>();
+        var scans = new Recorder<ScanProgress>();
 
         Assert.Empty(UpdatePlanner.Plan(list, _game.Path, cache, fullCheck: false).Download);
-        UpdatePlan full = UpdatePlanner.Plan(list, _game.Path, cache, fullCheck: true, new SyncProgress<ScanProgress>(scans.Add));
+        UpdatePlan full = UpdatePlanner.Plan(list, _game.Path, cache, fullCheck: true, scans);
 
         Assert.Single(full.Download);
-        Assert.Equal([new ScanProgress(1, 1, 4, 4)], scans);
+        Assert.Equal([new ScanProgress(1, 1, 4, 4)], scans.Items);
         Assert.Equal(Sha("abcd"), cache.Get("a.dat", info.Length, info.LastWriteTimeUtc));
     }
 
@@ -70,9 +70,4 @@ public class UpdatePlannerTests : IDisposable {
         var list = new FileList(1, "0011223344556677", "main", "1", [], ["../outside.dat"]);
         Assert.Throws<UnsafePathException>(() => UpdatePlanner.Plan(list, _game.Path, new HashCache(), false));
     }
-}
-
-/// <summary>Reports on the calling thread, unlike <see cref="Progress{T}"/>.</summary>
-internal sealed class SyncProgress<T>(Action<T> report) : IProgress<T> {
-    public void Report(T value) => report(value);
 }
