@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs from Debian what the build, the tests and the programs need, when it is missing. Idempotent.
 set -euo pipefail
-packages=(mono-complete xvfb xauth libgdiplus nginx-light openssl ca-certificates chromium)
+packages=(mono-complete xvfb xauth libgdiplus openbox xdotool nginx-light openssl ca-certificates chromium)
 missing=()
 for p in "${packages[@]}"; do
   dpkg-query -W -f='${Status}' "$p" 2>/dev/null | grep -q "install ok installed" || missing+=("$p")
@@ -14,5 +14,10 @@ fi
 if ! pgrep -x Xvfb >/dev/null; then
   rm -f /tmp/.X99-lock /tmp/.X11-unix/X99
   (Xvfb :99 -screen 0 1280x800x24 >/dev/null 2>&1 &)
+  sleep 1
+fi
+# A window manager on it: without one the windows get no frame and WindowState changes do nothing.
+if ! pgrep -x openbox >/dev/null; then
+  (DISPLAY=:99 openbox >/dev/null 2>&1 &)
   sleep 1
 fi

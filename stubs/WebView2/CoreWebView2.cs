@@ -7,10 +7,12 @@
  * window.chrome.webview: postMessage comes back as WebMessageReceived on the window's thread, and
  * PostWebMessageAsJson reaches the page's "message" listeners through an event stream. Document
  * loads raise NavigationStarting, and links or window.open to other places ask NavigationStarting
- * or NewWindowRequested first. The page is shown by Debian's chromium in a fresh profile.
+ * or NewWindowRequested first. The page is shown by Debian's chromium in a fresh profile, whose
+ * window is put inside the control's X window with Debian's xdotool (see Embed).
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Drawing;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -109,6 +111,11 @@ public sealed class CoreWebView2
 {
     readonly CoreWebView2Environment environment;
     readonly Control owner;
+    /// <summary>The control's X window (under Mono a Control.Handle is one), and chromium's once it is inside.</summary>
+    readonly string parent;
+    string? window;
+    Size size;
+    readonly object placing = new();
     readonly HttpListener listener = new();
     readonly string loopback;
     readonly List<(Regex Pattern, CoreWebView2WebResourceContext Context)> filters = new();
@@ -127,6 +134,9 @@ public sealed class CoreWebView2
     {
         this.environment = environment;
         this.owner = owner;
+        parent = owner.Handle.ToString();
+        size = owner.ClientSize;
+        owner.SizeChanged += (_, _) => Fit();
         // A free loopback port: the system picks it for a moment, then the listener takes it.
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -161,6 +171,54 @@ public sealed class CoreWebView2
         browser = Process.Start(info)!;
         browser.ErrorDataReceived += static (_, _) => { };
         browser.BeginErrorReadLine();
+        var started = browser;
+        _ = Task.Run(() => Embed(started));
+    }
+
+    /// <summary>
+    /// Puts chromium's window inside the control's window, as the renderer's own child window is: it then
+    /// moves, hides and shows with the launcher and stays above it, and Fit keeps it at the control's size.
+    /// The window manager lets go of it first (unmapped, it is withdrawn), so it does not take it back.
+    /// </summary>
+    void Embed(Process started)
+    {
+        string? found = null;
+        for (int i = 0; i < 150 && found is null && !started.HasExited; i++)
+        {
+            found = Xdotool("search", "--onlyvisible", "--pid", started.Id.ToString()).FirstOrDefault();
+            if (found is null) Thread.Sleep(200);
+        }
+        if (found is null) return;
+        Xdotool("windowunmap", "--sync", found);
+        // The window manager puts a withdrawn window back on the root window; that must be over first.
+        Thread.Sleep(300);
+        lock (placing)
+        {
+            Xdotool("windowreparent", found, parent, "windowmove", found, "0", "0",
+                "windowsize", found, size.Width.ToString(), size.Height.ToString(), "windowmap", found);
+            window = found;
+        }
+    }
+
+    /// <summary>Sizes chromium's window to the control; the latest size wins when several changes queue up.</summary>
+    void Fit()
+    {
+        lock (placing) size = owner.ClientSize;
+        if (window is null) return;
+        _ = Task.Run(() => { lock (placing) Xdotool("windowsize", window, size.Width.ToString(), size.Height.ToString()); });
+    }
+
+    /// <summary>Runs Debian's xdotool on the launcher's display; its output lines (window ids), none when it fails.</summary>
+    static string[] Xdotool(params string[] arguments)
+    {
+        var info = new ProcessStartInfo("xdotool") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var argument in arguments) info.ArgumentList.Add(argument);
+        using var process = Process.Start(info)!;
+        process.ErrorDataReceived += static (_, _) => { };
+        process.BeginErrorReadLine();
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return process.ExitCode == 0 ? output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries) : [];
     }
 
     public void PostWebMessageAsJson(string webMessageAsJson) => Post(webMessageAsJson, "message");
