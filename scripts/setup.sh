@@ -17,7 +17,12 @@ if ! pgrep -x Xvfb >/dev/null; then
   sleep 1
 fi
 # A window manager on it: without one the windows get no frame and WindowState changes do nothing.
+# Debian's configuration, with every window in the "above" layer: Mono 6.8 on 64-bit reads
+# _NET_WM_STATE's atoms as 32-bit values and so sees only the first half of the list; a maximized
+# window reads as maximized only when a state follows the two maximized atoms, as "above" does.
 if ! pgrep -x openbox >/dev/null; then
-  (DISPLAY=:99 openbox >/dev/null 2>&1 &)
+  sed 's#^</applications>#<application class="*"><layer>above</layer></application>\n&#' \
+    /etc/xdg/openbox/rc.xml > /tmp/openbox-rc.xml
+  (DISPLAY=:99 openbox --config-file /tmp/openbox-rc.xml >/dev/null 2>&1 &)
   sleep 1
 fi
