@@ -211,7 +211,7 @@ public sealed class FileDownloader {
                     progress?.Report(0);
                 }
             }
-            catch (HttpRequestException) {
+            catch (Exception exception) when (exception is HttpRequestException or IOException) {
                 // A connection dropped mid-stream fails this mirror and deletes its .part; the
                 // next mirror starts from zero.
                 mirrorFailed = true;

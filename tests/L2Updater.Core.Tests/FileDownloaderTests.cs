@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using L2Updater.Core;
 
 namespace L2Updater.Core.Tests;
@@ -22,6 +24,14 @@ public class FileDownloaderTests : IDisposable {
         else {
             await Assert.ThrowsAsync<UpdateException>(() => download);
         }
+    }
+
+    [Fact]
+    public async Task Falls_back_to_the_next_mirror_when_the_connection_resets_mid_body() {
+        await new FileDownloader(new HttpClient(new ResetsFirstBody()))
+            .DownloadAsync(_world, [StandIn.Base + "mirror/main/", StandIn.Base + "mirror/main/"], _game.Path);
+
+        Assert.Equal(_world.Sha256, UpdatePlanner.Sha256OfFile(Path.Combine(_game.Path, "data", "world.dat")));
     }
 
     [Fact]
@@ -56,6 +66,32 @@ public class FileDownloaderTests : IDisposable {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) {
             From.Add(request.Headers.Range?.Ranges.Single().From);
             return base.SendAsync(request, cancellationToken);
+        }
+    }
+
+    /// <summary>Answers the first request with a body whose connection is reset after a few bytes; the rest go to the server.</summary>
+    private sealed class ResetsFirstBody : DelegatingHandler {
+        private bool _reset;
+
+        public ResetsFirstBody() : base(new HttpClientHandler()) { }
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) {
+            if (_reset) {
+                return await base.SendAsync(request, cancellationToken);
+            }
+
+            _reset = true;
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var client = new TcpClient();
+            await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            using (Socket server = await listener.AcceptSocketAsync()) {
+                server.Send(new byte[100]);
+                server.LingerState = new LingerOption(true, 0); // close with RST
+            }
+
+            listener.Stop();
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StreamContent(client.GetStream()) };
         }
     }
 }
