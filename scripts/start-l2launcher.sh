@@ -3,7 +3,7 @@
 # Xvfb (:99), the stand-in servers (its content: stubs/server/generate_launcher.py), a build of
 # 001_L2Updater/L2Launcher, then L2Updater.exe under Mono on DISPLAY=:99. The build's output folder stands
 # for the game client folder (the launcher wants a `system` folder beside it); L2Updater.ini beside the exe
-# points UpdateUrl at the stand-in's plain HTTP server. stubs/cmd comes first on PATH, so the restart after
+# points UpdateUrl at the stand-in's HTTPS server (the launcher refuses plain http). stubs/cmd comes first on PATH, so the restart after
 # a self-update finds the cmd.exe stand-in.
 set -euo pipefail
 cd "$(dirname "$0")/.."
@@ -12,6 +12,6 @@ bash stubs/server/start.sh
 dotnet build 001_L2Updater/L2Launcher/L2Launcher.csproj -v q -nologo
 out=001_L2Updater/L2Launcher/bin/Debug/net48
 mkdir -p "$out/system"
-printf 'UpdateUrl=http://127.0.0.1:8080/\n' > "$out/L2Updater.ini"
+printf 'UpdateUrl=https://updates.example/launcher/\n' > "$out/L2Updater.ini"
 export DISPLAY=:99 MONO_IOMAP=all PATH="$PWD/stubs/cmd:$PATH"
 exec mono "$out/L2Updater.exe" "$@"

@@ -1,8 +1,9 @@
 #!/usr/bin/env python3
 """Stand-in content of L2Launcher's update server (the real server can't be had here).
 
-Run by stubs/server/start.sh as `python3 generate_launcher.py <www>`; lays out under <www>/http (served as
-plain HTTP at http://127.0.0.1:8080/) what LauncherForm reads:
+Run by stubs/server/start.sh as `python3 generate_launcher.py <www>`; lays out under <www>/http (served at
+https://updates.example/launcher/, and as plain HTTP at http://127.0.0.1:8080/, which LauncherForm refuses)
+what LauncherForm reads:
   files/<path>   a sample client: system/l2.exe (the game stand-in, stubs/game/Game.cs built with mcs),
                  a few data files, and L2Updater.exe (the launcher itself, built from its source with mcs and
                  stamped with the time, so it differs from the client's copy and the self-update runs);

@@ -4,7 +4,8 @@
 # updates.example at 127.0.0.1, runs every stubs/server/generate_*.py to lay out the content, and
 # serves it with Debian's nginx:
 #   https://updates.example/...   (443)  from stubs/server/.run/www/https
-#   http://127.0.0.1:8080/...      (plain HTTP, for L2Launcher) from stubs/server/.run/www/http
+#   https://updates.example/launcher/... (L2Launcher's content) and http://127.0.0.1:8080/... (the same
+#                                  over plain HTTP, which L2Launcher refuses) from stubs/server/.run/www/http
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 run="$here/.run"
@@ -46,6 +47,7 @@ http {
     ssl_certificate $run/ca/server.crt;
     ssl_certificate_key $run/ca/server.key;
     root $run/www/https;
+    location /launcher/ { alias $run/www/http/; }
   }
   server {
     listen 127.0.0.1:8080;

@@ -4,20 +4,22 @@ using System.Security.Cryptography;
 namespace L2Launcher.Tests;
 
 /// <summary>
-/// Runs L2Launcher's exe under Mono on the X display against the stand-in's plain HTTP server, in a client
-/// folder of its own: it must bring the files up to manifest.txt and replace its own exe through the cmd.exe
-/// stand-in.
+/// Runs L2Launcher's exe under Mono on the X display against the stand-in server, in a client folder of its
+/// own: over HTTPS it must bring the files up to manifest.txt and replace its own exe through the cmd.exe
+/// stand-in; the same content over plain HTTP must be refused, with no file taken from it.
 /// </summary>
 public class LauncherRunTests {
     private static readonly string Repo = FindRepo();
 
-    [Fact]
-    public async Task Updates_the_client_and_itself_on_start() {
+    [Theory]
+    [InlineData("https://updates.example/launcher/", true)]
+    [InlineData("http://127.0.0.1:8080/", false)]
+    public async Task Updates_the_client_and_itself_on_start(string updateUrl, bool updates) {
         string client = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "l2launcher-" + Guid.NewGuid().ToString("N"))).FullName;
         Directory.CreateDirectory(Path.Combine(client, "system"));
         string exe = Path.Combine(client, "L2Updater.exe");
         File.Copy(Path.Combine(Repo, "001_L2Updater", "L2Launcher", "bin", "Debug", "net48", "L2Updater.exe"), exe);
-        File.WriteAllText(Path.Combine(client, "L2Updater.ini"), "UpdateUrl=http://127.0.0.1:8080/\n");
+        File.WriteAllText(Path.Combine(client, "L2Updater.ini"), "UpdateUrl=" + updateUrl + "\n");
         var manifest = File.ReadAllLines(Path.Combine(Repo, "stubs", "server", ".run", "www", "http", "manifest.txt"))
             .Where(line => !line.StartsWith("#")).Select(line => line.Split('\t')).ToList();
 
@@ -27,9 +29,15 @@ public class LauncherRunTests {
         start.EnvironmentVariables["PATH"] = Path.Combine(Repo, "stubs", "cmd") + ":" + Environment.GetEnvironmentVariable("PATH");
         using Process first = Process.Start(start)!;
         try {
-            var deadline = DateTime.UtcNow.AddSeconds(60);
+            var deadline = DateTime.UtcNow.AddSeconds(updates ? 60 : 10);
             while (!manifest.All(entry => Sha256(Path.Combine(client, entry[2])) == entry[0]) && DateTime.UtcNow < deadline) {
                 await Task.Delay(500);
+            }
+
+            if (!updates) {
+                Assert.All(manifest, entry => Assert.NotEqual(entry[0], Sha256(Path.Combine(client, entry[2]))));
+                Assert.False(first.HasExited, "the launcher restarted into a build taken over plain HTTP");
+                return;
             }
 
             Assert.All(manifest, entry => Assert.Equal(entry[0], Sha256(Path.Combine(client, entry[2]))));

@@ -124,6 +124,16 @@ public sealed class PatchServerTests : IDisposable
         Assert.Contains("\"type\":\"weather\"", JsonSerializer.Serialize<object>(reply));
     }
 
+    [Fact]
+    public async Task WeatherTimeoutIsAnUnavailableReply()
+    {
+        using var silent = new HttpClient(new SilentServer()) { Timeout = TimeSpan.FromMilliseconds(200) };
+        var reply = Assert.IsType<WeatherReply>(await LocalWeather.Read("weather:now", CancellationToken.None, silent));
+
+        Assert.False(reply.Ok);
+        Assert.Equal("Weather service is unavailable.", reply.Message);
+    }
+
     [Theory]
     [InlineData("\"weatherUrl\": \"https://updates.example/patch/weather.json\"", "\"weatherUrl\": \"http://updates.example/patch/weather.json\"")]
     [InlineData("\"weatherUrl\": \"https://updates.example/patch/weather.json\",", "")]
@@ -164,6 +174,16 @@ public sealed class PatchServerTests : IDisposable
             Assert.Equal("idle", guard.Stage);
         }
         finally { File.Delete(status); }
+    }
+
+    /// <summary>Takes the request and never answers.</summary>
+    sealed class SilentServer : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+        {
+            await Task.Delay(-1, token);
+            return new HttpResponseMessage();
+        }
     }
 
     async Task Install()

@@ -33,7 +33,7 @@ namespace L2Launcher
         public LauncherForm()
         {
             _root = AppDomain.CurrentDomain.BaseDirectory;
-            _updateUrl = "http://203.0.113.10/updates/";
+            _updateUrl = "https://203.0.113.10/updates/";
             _gameExe = @"system\l2.exe";
             _gameArgs = "";
             _title = "Lineage II High Five";
@@ -182,6 +182,8 @@ namespace L2Launcher
         {
             if (_worker.IsBusy) return;
             if (_updateUrl.Length == 0) { _status.Text = "No update address: playing without updates."; _play.Enabled = true; return; }
+            // the manifest's hashes are only as trustworthy as its transport: plain http is refused
+            if (!_updateUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) { _status.Text = "The update address must use https: playing without updates."; _play.Enabled = true; return; }
             _play.Enabled = false;
             _check.Enabled = false;
             _bar.Value = 0;

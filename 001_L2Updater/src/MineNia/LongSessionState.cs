@@ -177,10 +177,11 @@ internal static class LocalWeather
             }
         }
         catch (Exception ex) when (ex is HttpRequestException or TimeoutException
-            or InvalidOperationException or IOException)
+            or InvalidOperationException or IOException
+            || ex is OperationCanceledException && !token.IsCancellationRequested)
         {
-            // Only these exception types become the generic failure reply; cancellation through
-            // token is not among them and reaches the caller.
+            // Only these exception types become the generic failure reply, the client's timeout
+            // among them; cancellation through token is not and reaches the caller.
             return new WeatherReply(false, [], "Weather service is unavailable.");
         }
     }

@@ -530,11 +530,11 @@ public sealed partial class Patcher(HttpClient http, Deployment d)
         using var lease = Local.Lease(root);
         var manifest = await Manifest();
         int modified = 0; int index = 0;
-        foreach (var (file, destination) in ManagedGameFiles(
-            root, manifest, true, CancellationToken.None))
+        var managed = ManagedGameFiles(root, manifest, true, CancellationToken.None).ToList();
+        foreach (var (file, destination) in managed)
         {
             var relative = Local.Relative(file.Path);
-            progress($"Checking {++index}/{manifest.Files.Length} · {relative}");
+            progress($"Checking {++index}/{managed.Count} · {relative}");
             if (!File.Exists(destination) || new FileInfo(destination).Length != file.Size
                 || !string.Equals(await Local.FileHash(destination), file.Sha256, StringComparison.OrdinalIgnoreCase))
             {

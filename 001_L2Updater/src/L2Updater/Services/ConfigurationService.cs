@@ -72,7 +72,7 @@ namespace L2Updater.Services
         /// The resource name must match the project's default namespace plus folder path, or the
         /// stream is null and this throws.
         /// </summary>
-        private string GetSecuredIniContent()
+        private byte[] GetSecuredIniContent()
         {
             using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(EMBEDDED_INI_PATH))
             {
@@ -81,11 +81,12 @@ namespace L2Updater.Services
                     throw new FileNotFoundException("l2.ini not found in resources");
                 }
 
-                // Encoding.Default is the system ANSI code page; the write in Initialize uses the
-                // same encoding so bytes round-trip unchanged.
-                using (var reader = new StreamReader(stream, Encoding.Default))
+                // Copied as bytes: the secured ini is binary, which a text decode and re-encode
+                // would corrupt.
+                using (var content = new MemoryStream())
                 {
-                    return reader.ReadToEnd();
+                    stream.CopyTo(content);
+                    return content.ToArray();
                 }
             }
         }
@@ -112,10 +113,10 @@ namespace L2Updater.Services
                 ForceDeleteFile(originalIniPath);
 
                 // Get protected INI content
-                string iniContent = GetSecuredIniContent();
+                byte[] iniContent = GetSecuredIniContent();
 
                 // Write fresh copy
-                File.WriteAllText(iniPath, iniContent, Encoding.Default);
+                File.WriteAllBytes(iniPath, iniContent);
                 File.SetAttributes(iniPath, FileAttributes.Normal);
 
                 // Any failure above is rethrown wrapped, so callers see a single exception type

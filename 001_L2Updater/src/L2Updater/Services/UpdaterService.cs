@@ -149,7 +149,7 @@ namespace L2Updater.Services
 
                 // Cleanup after updates
                 var validPaths = fileChecker.Files
-                    .Select(f => Path.Combine(_basePath, f.FilePath))
+                    .Select(f => GetLocalPath(f.FilePath))
                     .ToList();
                 await CleanupExtraFilesAsync(validPaths);
 
@@ -473,7 +473,8 @@ namespace L2Updater.Services
                 OnStatusUpdate?.Invoke("Cleaning up...");
                 string baseFolder = _basePath;
                 var allFiles = Directory.GetFiles(baseFolder, "*.*", SearchOption.AllDirectories);
-                string systemFolderPath = Path.Combine(baseFolder, "system");
+                // The trailing separator keeps a sibling such as "system_backup" out of the cleanup.
+                string systemFolderPath = Path.Combine(baseFolder, "system") + Path.DirectorySeparatorChar;
 
                 foreach (var file in allFiles)
                 {
@@ -487,9 +488,9 @@ namespace L2Updater.Services
                         continue;
 
 
-                    // Exact string match against Path.Combine output; any difference in separators
-                    // or casing causes the file to be deleted.
-                    if (!validPaths.Contains(file))
+                    // Both sides are full paths, compared ignoring case as the file system does, so
+                    // a manifest path's separators or letter case do not get a listed file deleted.
+                    if (!validPaths.Contains(file, StringComparer.OrdinalIgnoreCase))
                     {
                         File.Delete(file);
                     }
