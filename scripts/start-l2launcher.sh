@@ -3,8 +3,8 @@
 # Xvfb (:99), the stand-in servers (its content: stubs/server/generate_launcher.py), a build of
 # 001_L2Updater/L2Launcher, then L2Updater.exe under Mono on DISPLAY=:99. The build's output folder stands
 # for the game client folder (the launcher wants a `system` folder beside it); L2Updater.ini beside the exe
-# points UpdateUrl at the stand-in's HTTPS server (the launcher refuses plain http). stubs/cmd comes first on PATH, so the restart after
-# a self-update finds the cmd.exe stand-in.
+# points UpdateUrl at the stand-in's HTTPS server (the launcher refuses plain http). stubs/cmd comes first
+# on PATH, so the restart after a self-update finds the cmd.exe stand-in.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 bash scripts/setup.sh
