@@ -71,7 +71,7 @@ public sealed partial class Patcher
                     var digest = Local.Digest(offer.Build + "/" + offer.ManifestSha256
                         + "/" + Local.Relative(file.Path).ToLowerInvariant());
                     staged.Transfers.Add(file.Path, digest);
-                    transfers.Add(new(root, file, ".nova/update-cache/" + digest, false));
+                    transfers.Add(new(root, file, GameCache + "/" + digest, false));
                 }
             }
         }
@@ -146,7 +146,7 @@ public sealed partial class Patcher
             foreach (var file in staged.Manifest.Files)
                 if (staged.Transfers.TryGetValue(file.Path, out var digest))
                 {
-                    var cached = Local.Under(root, ".nova/update-cache/" + digest);
+                    var cached = Local.Under(root, GameCache + "/" + digest);
                     // Only a completed update clears transfers for its selected
                     // version. A differently selected install may later need them.
                     if (installed != staged.Release || File.Exists(cached))

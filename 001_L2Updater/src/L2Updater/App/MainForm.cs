@@ -496,7 +496,7 @@ internal sealed class MainForm : Form, IBackgroundHost
         {
             SetStatus(() => T("status_loading"));
             // Settings may override the manifest address; otherwise the built-in one is used.
-            string url = _settings.ManifestUrl ?? "https://updates.example/updater/manifest.json";
+            string url = _settings.ManifestUrl ?? AppConfig.DefaultManifestUrl;
             Manifest manifest = await _session!.LoadManifestAsync(url, _settings.LastSerial, _lifetime.Token);
             _manifest = manifest;
             // LastSerial only grows; it is passed to the next LoadManifestAsync so an older serial
@@ -1259,7 +1259,7 @@ internal sealed class MainForm : Form, IBackgroundHost
     {
         // Buffer is one byte over 256 KiB, so the read loop stops after 256 KiB + 1 bytes at most
         // and a larger body never grows memory; the parsers then get at most that many bytes.
-        const int Chunk = 256 * 1024 + 1;
+        const int Chunk = NewsFeed.MaxBytes + 1;
         try
         {
             // Only absolute https URLs are fetched; a missing, relative or http URL yields null,

@@ -43,7 +43,7 @@ namespace L2Updater.Services
                 {
                     // Clearing attributes first lets DeleteFile succeed on read-only files, which
                     // it otherwise refuses.
-                    SetFileAttributes(path, 128); // FILE_ATTRIBUTE_NORMAL
+                    SetFileAttributes(path, (int)FileAttributes.Normal);
                 }
 
                 // Try P/Invoke delete first
