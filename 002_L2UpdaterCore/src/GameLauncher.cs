@@ -26,13 +26,12 @@ public static class GameLauncher {
         // The fallback is used only when GetDirectoryName returns null, as it does for a root
         // path.
         string workingDirectory = Path.GetDirectoryName(exe) ?? gameRoot;
-        var info = new ProcessStartInfo {
+        return new ProcessStartInfo {
             FileName = exe,
             WorkingDirectory = workingDirectory,
             Arguments = client.Args ?? "",
             UseShellExecute = false
         };
-        return info;
     }
 
     /// <summary>

@@ -130,10 +130,9 @@ static class PublicRelease
         var destination = Nova.Local.Under(root, name);
         // The existence and size checks short-circuit, so a file is only hashed when its length
         // already equals the manifest size.
-        var stored = File.Exists(destination) && new FileInfo(destination).Length == file.Size &&
-            file.Sha256.Equals(await Nova.Local.FileHash(destination), StringComparison.OrdinalIgnoreCase);
         // A same-size but altered file is never tolerated.
-        return stored;
+        return File.Exists(destination) && new FileInfo(destination).Length == file.Size &&
+            file.Sha256.Equals(await Nova.Local.FileHash(destination), StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>

@@ -1237,8 +1237,7 @@ internal sealed class MainForm : Form, IBackgroundHost
         {
             Task<byte[]?> newsTask = FetchLimitedAsync(manifest.NewsUrl);
             Task<byte[]?> statusTask = FetchLimitedAsync(manifest.StatusUrl);
-            byte[]? newsData = await newsTask;
-            IReadOnlyList<NewsItem> news = NewsFeed.ParseNews(newsData);
+            IReadOnlyList<NewsItem> news = NewsFeed.ParseNews(await newsTask);
             IReadOnlyList<ServerStatus> servers = NewsFeed.ParseStatus(await statusTask);
             // The form may have closed while the downloads ran; its controls must not be touched
             // then.

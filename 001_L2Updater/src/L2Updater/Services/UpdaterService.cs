@@ -471,10 +471,9 @@ namespace L2Updater.Services
             try
             {
                 OnStatusUpdate?.Invoke("Cleaning up...");
-                string baseFolder = _basePath;
-                var allFiles = Directory.GetFiles(baseFolder, "*.*", SearchOption.AllDirectories);
+                var allFiles = Directory.GetFiles(_basePath, "*.*", SearchOption.AllDirectories);
                 // The trailing separator keeps a sibling such as "system_backup" out of the cleanup.
-                string systemFolderPath = Path.Combine(baseFolder, "system") + Path.DirectorySeparatorChar;
+                string systemFolderPath = Path.Combine(_basePath, "system") + Path.DirectorySeparatorChar;
 
                 foreach (var file in allFiles)
                 {
