@@ -356,7 +356,7 @@ public static class ManifestParser
 
         // "user" defaults to false when absent; only real JSON booleans are accepted, not strings
         // or 0/1.
-        var protected_ = false;
+        var user = false;
         if (Optional(element, "user", out var u))
         {
             if (u.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
@@ -364,10 +364,10 @@ public static class ManifestParser
                 throw Fail("user must be true or false");
             }
 
-            protected_ = u.GetBoolean();
+            user = u.GetBoolean();
         }
 
-        return new FileEntry(path, size, sha, protected_);
+        return new FileEntry(path, size, sha, user);
     }
 
     private static ManifestException Fail(string message) => new ManifestException(message);

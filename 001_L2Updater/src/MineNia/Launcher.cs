@@ -29,7 +29,7 @@ sealed class Launcher : Form
     /// Loaded once at construction and used for the news URL, play executable, repair and patch
     /// notes, while update and install paths call Deployment.LoadPublic on each use.
     /// </summary>
-    readonly Deployment d;
+    readonly Deployment deployment;
     readonly System.Net.Http.HttpClient http;
     readonly System.Windows.Forms.Timer poll;
     readonly System.Windows.Forms.Timer updatePoll;
@@ -206,7 +206,7 @@ sealed class Launcher : Form
         if (string.IsNullOrEmpty(directory)) return false;
         try
         {
-            return File.Exists(Local.Under(directory, Path.Combine(Path.GetDirectoryName(d.PlayExecutable)!, "L2.bin")));
+            return File.Exists(Local.Under(directory, Path.Combine(Path.GetDirectoryName(deployment.PlayExecutable)!, "L2.bin")));
         }
         catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or ArgumentException)
         {
@@ -440,7 +440,7 @@ sealed class Launcher : Form
         string status;
         try
         {
-            var manifest = await new Patcher(http, d).Manifest();
+            var manifest = await new Patcher(http, deployment).Manifest();
             status = $"Client version {manifest.Version}\nPublished {manifest.GeneratedAtUtc.ToUniversalTime():yyyy-MM-dd HH:mm} UTC\n{manifest.Files.Length:N0} files in the current patch.";
         }
         catch (Exception error) { status = "Could not load the server feed. " + error.Message; }
@@ -469,7 +469,7 @@ sealed class Launcher : Form
             int request = ++latestNewsRequest;
             try
             {
-                var items = await NewsFeed.Read(http, d.NewsUrl);
+                var items = await NewsFeed.Read(http, deployment.NewsUrl);
                 if (request == latestNewsRequest) Post(new { type = "news", posts = JsonSerializer.SerializeToElement(items, Deployment.Json) });
             }
             catch (Exception error) when (error is System.Net.Http.HttpRequestException or IOException or TaskCanceledException or JsonException or InvalidDataException)
@@ -512,14 +512,14 @@ sealed class Launcher : Form
                 stagedGame = null;
                 stage = "checking"; detail = "Reading patch manifest…"; State();
                 var throttle = Stopwatch.StartNew();
-                int repaired = await new Patcher(http, d).Repair(root, message => { if (throttle.ElapsedMilliseconds < 180) return; detail = message; State(); throttle.Restart(); });
+                int repaired = await new Patcher(http, deployment).Repair(root, message => { if (throttle.ElapsedMilliseconds < 180) return; detail = message; State(); throttle.Restart(); });
                 // The follow-up check passes afterRepair so the update search knows the files were
                 // just verified.
                 stage = "idle"; detail = $"Verified · {repaired} files repaired"; _ = CheckUpdates(background: false, afterRepair: true); return;
             }
             stage = "launching"; detail = "Checking game files…"; State();
             // A missing or changed file sends a repairNeeded message naming its relative path.
-            try { await PublicRelease.PreparePlay(http, installDirectory, root, d); }
+            try { await PublicRelease.PreparePlay(http, installDirectory, root, deployment); }
             catch (GameFilesNeedRepairException missing)
             {
                 stage = "failed"; detail = "Game files need repair.";
@@ -620,7 +620,7 @@ private record LauncherState(string Root, string Detail, string Stage, int Activ
     }
 internal Launcher(string launcherDirectory, string stateDirectory)
 {
-    d = Deployment.Load();
+    deployment = Deployment.Load();
     http = Local.Http();
     poll = new System.Windows.Forms.Timer { Interval = 600 };
     updatePoll = new System.Windows.Forms.Timer { Interval = (int)TimeSpan.FromMinutes(5).TotalMilliseconds };

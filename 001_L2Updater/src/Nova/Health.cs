@@ -13,9 +13,9 @@ namespace Nova;
 public static class Health
 {
     /// <summary>Throws if the loaded generation's immutable session or heartbeat contract is not advertised.</summary>
-    public static async Task Check(HttpClient http, Deployment d)
+    public static async Task Check(HttpClient http, Deployment deployment)
     {
-        var session = await http.GetFromJsonAsync<JsonElement>(d.SessionUrl);
+        var session = await http.GetFromJsonAsync<JsonElement>(deployment.SessionUrl);
         // A missing property or a non-boolean ok throws KeyNotFoundException or
         // InvalidOperationException from System.Text.Json instead of InvalidDataException; a
         // non-success HTTP status has already thrown inside GetFromJsonAsync.
@@ -23,7 +23,7 @@ public static class Health
             || session.GetProperty("version").GetString() != "v38d_fast_adaptive_schema")
             throw new InvalidDataException("ACP did not advertise the v38d session interface.");
 
-        var heartbeat = await http.GetFromJsonAsync<JsonElement>(d.HeartbeatUrl);
+        var heartbeat = await http.GetFromJsonAsync<JsonElement>(deployment.HeartbeatUrl);
         if (!heartbeat.GetProperty("ok").GetBoolean()
             || heartbeat.GetProperty("endpoint").GetString() != "nova_ac_heartbeat"
             || heartbeat.GetProperty("method").GetString() != "POST")

@@ -16,7 +16,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 namespace Nova;
 
-public sealed partial class Patcher(HttpClient http, Deployment d)
+public sealed partial class Patcher(HttpClient http, Deployment deployment)
 {
     /// <summary>
     /// Install downloads land in this folder inside the target root. Each file is named by a digest
@@ -24,7 +24,7 @@ public sealed partial class Patcher(HttpClient http, Deployment d)
     /// </summary>
     const string InstallCache = ".nova/install-cache";
     HttpClient client = http;
-    Deployment deployment = d;
+    Deployment deployment = deployment;
     /// <summary>
     /// This is the relative path of L2.bin beside the play executable. Its presence decides whether
     /// a receipt is read at all, and an install requires it in the manifest.
