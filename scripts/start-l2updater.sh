@@ -5,5 +5,5 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 bash scripts/setup.sh
 bash stubs/server/start.sh
-dotnet build 001_L2Updater/L2Updater -v q -nologo
-DISPLAY="${DISPLAY:-:99}" MONO_IOMAP=all exec mono 001_L2Updater/L2Updater/bin/Debug/net48/L2Updater.exe "$@"
+dotnet build L2Updater/L2Updater -v q -nologo
+DISPLAY="${DISPLAY:-:99}" MONO_IOMAP=all exec mono L2Updater/L2Updater/bin/Debug/net48/L2Updater.exe "$@"

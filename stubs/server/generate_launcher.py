@@ -50,7 +50,7 @@ with open(stamp, "w") as f:
     f.write('[assembly: System.Reflection.AssemblyInformationalVersion("stand-in %s")]\n'
             % time.strftime("%Y-%m-%d %H:%M:%S", time.gmtime()))
 mcs("L2Updater.exe", "-target:winexe", "-r:System.Windows.Forms.dll", "-r:System.Drawing.dll",
-    os.path.join(repo, "001_L2Updater/src/L2Launcher/L2Updater.cs"), stamp)
+    os.path.join(repo, "L2Updater/src/L2Launcher/L2Updater.cs"), stamp)
 os.remove(stamp)
 
 lines = []

@@ -95,7 +95,7 @@ release = int(sys.argv[sys.argv.index("--release") + 1]) if "--release" in sys.a
 if release is not None or published_release() is None:
     publish(release or 1)
 
-with open(os.path.join(repo, "001_L2Updater/MineNia/MineNia.csproj")) as f:
+with open(os.path.join(repo, "L2Updater/MineNia/MineNia.csproj")) as f:
     launcher = re.search(r"<Version>([^<]+)</Version>", f.read()).group(1)
 save("launcher_version.json", json.dumps({"version": launcher}))
 

@@ -18,7 +18,7 @@ public class LauncherRunTests {
         string client = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "l2launcher-" + Guid.NewGuid().ToString("N"))).FullName;
         Directory.CreateDirectory(Path.Combine(client, "system"));
         string exe = Path.Combine(client, "L2Updater.exe");
-        File.Copy(Path.Combine(Repo, "001_L2Updater", "L2Launcher", "bin", "Debug", "net48", "L2Updater.exe"), exe);
+        File.Copy(Path.Combine(Repo, "L2Updater", "L2Launcher", "bin", "Debug", "net48", "L2Updater.exe"), exe);
         File.WriteAllText(Path.Combine(client, "L2Updater.ini"), "UpdateUrl=" + updateUrl + "\n");
         var manifest = File.ReadAllLines(Path.Combine(Repo, "stubs", "server", ".run", "www", "http", "manifest.txt"))
             .Where(line => !line.StartsWith("#")).Select(line => line.Split('\t')).ToList();
